@@ -1,0 +1,17 @@
+/*
+ * Sort orders by name, modification time or creation time, both directions.
+ */
+using Miruka.Models;
+
+namespace Miruka.Models
+{
+    public enum ImageSortOrder
+    {
+        NameAsc,
+        NameDesc,
+        ModifiedDesc,
+        ModifiedAsc,
+        CreatedDesc,
+        CreatedAsc
+    }
+}
