@@ -40,7 +40,28 @@ namespace Miruka.Services
             // The mutex is created or opened but never taken; createdNew alone decides who is
             // primary. Holding the handle keeps the name alive for later launches.
             _mutex = new System.Threading.Mutex(false, mutexName, out createdNew);
-            _isPrimary = createdNew;
+            // Under Mono a named mutex is seen only inside its own process, so a primary already
+            // listening on the pipe makes this launch secondary too.
+            _isPrimary = createdNew && !PrimaryIsListening();
+        }
+
+        private bool PrimaryIsListening()
+        {
+            try
+            {
+                using (NamedPipeClientStream probe = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out))
+                {
+                    probe.Connect(100);
+                }
+                // The primary opens a fresh pipe after each connection; waiting for it keeps the
+                // message that follows from reaching the pipe it is closing.
+                Thread.Sleep(200);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         public bool IsPrimary { get { return _isPrimary; } }
