@@ -202,104 +202,48 @@ namespace Miruka.Services
         }
 
         /// <summary>
-        /// Example: with frame 4 last decoded, a request for 7 composites 5, 6 and 7 onto the
-        /// existing buffer, while a request for 3 clears the buffer and replays 0 to 3. Each
-        /// frame's disposal method is applied after it is drawn, except for the target frame, so
-        /// the buffer ends holding exactly the target frame's image.
+        /// Decodes straight into _compositeBuffer and lets Skia composite: with frame 4 last
+        /// decoded, a request for 5 continues from the buffer, and Skia applies frame 4's disposal
+        /// before drawing frame 5. When the buffer cannot serve as the prior frame (a backward
+        /// request, or a last frame restored to the one before it), the buffer is cleared and
+        /// Skia rebuilds the target from the frames it requires.
         /// </summary>
         private SKBitmap DecodeAnimatedFrame(int targetIndex)
         {
-            int startIndex = 0;
-            if (_lastDecodedFrameIndex >= 0 && _lastDecodedFrameIndex < targetIndex)
+            SKCodecOptions opts = PrepareFrameDecode(_frameInfos, targetIndex, _lastDecodedFrameIndex, _compositeBuffer);
+            _lastDecodedFrameIndex = -1;
+            SKCodecResult r = _codec.GetPixels(_imageInfo, _compositeBuffer.GetPixels(), opts);
+            if (r != SKCodecResult.Success && r != SKCodecResult.IncompleteInput)
             {
-                startIndex = _lastDecodedFrameIndex + 1;
-            }
-            else
-            {
-                ClearBitmap(_compositeBuffer);
-                startIndex = 0;
+                return null;
             }
 
-            SKBitmap previousBackup = null;
+            // The copy goes to the cache, so later compositing into the shared buffer cannot
+            // change a bitmap already handed out.
+            SKBitmap output = _compositeBuffer.Copy();
+            AddToCache(targetIndex, output);
+            _lastDecodedFrameIndex = targetIndex;
+            return output;
+        }
 
-            for (int idx = startIndex; idx <= targetIndex; idx++)
+        /// <summary>
+        /// Chooses the options for decoding frameIndex into buffer, which holds the composite of
+        /// bufferFrame (-1 for nothing). Skia accepts a prior frame from the frame's RequiredFrame
+        /// up to the frame before it, unless that prior frame is disposed by restoring the
+        /// previous one; then it continues from the buffer and applies the prior frame's disposal
+        /// itself. Otherwise the buffer is cleared and no prior frame is named.
+        /// </summary>
+        internal static SKCodecOptions PrepareFrameDecode(SKCodecFrameInfo[] frameInfos, int frameIndex, int bufferFrame, SKBitmap buffer)
+        {
+            int required = frameInfos[frameIndex].RequiredFrame;
+            if (required >= 0 && bufferFrame >= required && bufferFrame < frameIndex &&
+                frameInfos[bufferFrame].DisposalMethod != SKCodecAnimationDisposalMethod.RestorePrevious)
             {
-                SKCodecFrameInfo info = _frameInfos[idx];
-                SKCodecAnimationDisposalMethod disposal = info.DisposalMethod;
-
-                // RestorePrevious needs the canvas as it was before this frame, so a copy is taken
-                // before drawing.
-                if (disposal == SKCodecAnimationDisposalMethod.RestorePrevious)
-                {
-                    if (previousBackup != null) previousBackup.Dispose();
-                    previousBackup = _compositeBuffer.Copy();
-                }
-
-                SKCodecOptions opts = new SKCodecOptions(idx);
-                // Frames that depend on an earlier frame are decoded with idx - 1 passed as the
-                // prior frame.
-                if (info.RequiredFrame >= 0 && info.RequiredFrame < idx)
-                {
-                    opts = new SKCodecOptions(idx, idx - 1);
-                }
-
-                using (SKBitmap frameBitmap = new SKBitmap(_imageInfo))
-                {
-                    SKCodecResult r = _codec.GetPixels(_imageInfo, frameBitmap.GetPixels(), opts);
-                    if (r == SKCodecResult.Success || r == SKCodecResult.IncompleteInput)
-                    {
-                        using (SKCanvas c = new SKCanvas(_compositeBuffer))
-                        {
-                            // Frame 0, and any frame that needs no earlier one, starts from a
-                            // transparent canvas instead of drawing over the previous result.
-                            if (idx == 0 || info.RequiredFrame < 0)
-                            {
-                                c.Clear(SKColors.Transparent);
-                            }
-                            c.DrawBitmap(frameBitmap, 0, 0);
-                        }
-                    }
-                }
-
-                if (idx == targetIndex)
-                {
-                    // The copy goes to the cache, so later compositing into the shared buffer
-                    // cannot change a bitmap already handed out.
-                    SKBitmap output = _compositeBuffer.Copy();
-                    AddToCache(targetIndex, output);
-                    _lastDecodedFrameIndex = targetIndex;
-                    if (previousBackup != null)
-                    {
-                        previousBackup.Dispose();
-                        previousBackup = null;
-                    }
-                    return output;
-                }
-
-                // Disposal of a frame before the target prepares the canvas for the next one.
-                // Background restore clears to transparent, and RestorePrevious puts back the copy
-                // taken before drawing.
-                if (disposal == SKCodecAnimationDisposalMethod.RestoreBackgroundColor)
-                {
-                    ClearBitmap(_compositeBuffer);
-                }
-                else if (disposal == SKCodecAnimationDisposalMethod.RestorePrevious)
-                {
-                    if (previousBackup != null)
-                    {
-                        using (SKCanvas c = new SKCanvas(_compositeBuffer))
-                        {
-                            c.Clear(SKColors.Transparent);
-                            c.DrawBitmap(previousBackup, 0, 0);
-                        }
-                        previousBackup.Dispose();
-                        previousBackup = null;
-                    }
-                }
+                return new SKCodecOptions(frameIndex, bufferFrame);
             }
 
-            if (previousBackup != null) previousBackup.Dispose();
-            return null;
+            ClearBitmap(buffer);
+            return new SKCodecOptions(frameIndex);
         }
 
         private void AddToCache(int frameIndex, SKBitmap bitmap)

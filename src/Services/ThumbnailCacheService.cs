@@ -692,109 +692,53 @@ namespace Miruka.Services
 
             // Frames are composited at full size and only downscaled when a frame is kept.
             using (SKBitmap composite = new SKBitmap(fullInfo))
-            using (SKBitmap framePixels = new SKBitmap(fullInfo))
             {
-                // 合成バッファは透過初期化
-                using (SKCanvas initCanvas = new SKCanvas(composite))
-                {
-                    initCanvas.Clear(SKColors.Transparent);
-                }
-
-                SKBitmap restoreSnapshot = null;
+                // Frame whose picture the composite holds; -1 after a failed decode, so the next
+                // frame is rebuilt from the frames it requires.
+                int compositeFrame = -1;
                 // Collects the durations of skipped frames so the sampled animation keeps its
                 // total length; with step 3 and 100 ms frames, frame 0 gets 100 ms and frame 3
                 // gets 300 ms.
                 int pendingDuration = 0;
 
-                try
+                for (int i = 0; i < total; i++)
                 {
-                    for (int i = 0; i < total; i++)
+                    SKCodecFrameInfo fi = frameInfos[i];
+
+                    // Skia applies the earlier frames' disposal while it decodes into the
+                    // composite, as SkiaImageDocument does for pages.
+                    SKCodecOptions options = SkiaImageDocument.PrepareFrameDecode(frameInfos, i, compositeFrame, composite);
+                    SKCodecResult result = codec.GetPixels(fullInfo, composite.GetPixels(), options);
+                    // A failed decode still counts its duration, and a kept frame is still
+                    // emitted.
+                    compositeFrame = (result == SKCodecResult.Success || result == SKCodecResult.IncompleteInput) ? i : -1;
+
+                    int duration = fi.Duration;
+                    bool valid = duration >= 15;
+                    int effectiveDuration = valid ? duration : DefaultFrameDurationMs;
+                    pendingDuration += effectiveDuration;
+
+                    // Frames on the sampling step are kept, and the final frame is kept so the
+                    // last picture is not lost.
+                    bool isKeyFrame = (i % sampleStep == 0) || (i == total - 1);
+                    if (isKeyFrame)
                     {
-                        SKCodecFrameInfo fi = frameInfos[i];
-
-                        // DisposalMethod = 3（前のフレームへ戻す）: 描画前にスナップショット退避
-                        if (fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestorePrevious)
+                        // If Resize returns null the full-size composite is converted instead.
+                        using (SKBitmap resized = composite.Resize(targetInfo, SKFilterQuality.Low))
                         {
-                            if (restoreSnapshot != null) restoreSnapshot.Dispose();
-                            restoreSnapshot = composite.Copy();
-                        }
-
-                        SKCodecOptions options = new SKCodecOptions(i);
-                        // When the frame depends on an earlier one, the codec is told framePixels
-                        // already holds frame i-1.
-                        if (fi.RequiredFrame >= 0 && fi.RequiredFrame < i)
-                        {
-                            options = new SKCodecOptions(i, i - 1);
-                        }
-
-                        SKCodecResult result = codec.GetPixels(fullInfo, framePixels.GetPixels(), options);
-                        // A failed decode leaves the composite as it was, but its duration still
-                        // counts and a kept frame is still emitted.
-                        if (result == SKCodecResult.Success || result == SKCodecResult.IncompleteInput)
-                        {
-                            using (SKCanvas canvas = new SKCanvas(composite))
+                            SKBitmap final = resized ?? composite;
+                            Bitmap gdi = SkBitmapToGdiBitmap(final);
+                            // When conversion fails, the pending duration carries over to the
+                            // next kept frame.
+                            if (gdi != null)
                             {
-                                // Independent frames and the first frame start from a transparent
-                                // canvas instead of stacking on the previous picture.
-                                if (i == 0 || fi.RequiredFrame < 0)
-                                {
-                                    canvas.Clear(SKColors.Transparent);
-                                }
-                                canvas.DrawBitmap(framePixels, 0.0f, 0.0f);
+                                frames.Add(gdi);
+                                durations.Add(pendingDuration);
+                                totalBytes += (long)gdi.Width * gdi.Height * 4;
+                                pendingDuration = 0;
                             }
-                        }
-
-                        int duration = fi.Duration;
-                        bool valid = duration >= 15;
-                        int effectiveDuration = valid ? duration : DefaultFrameDurationMs;
-                        pendingDuration += effectiveDuration;
-
-                        // Frames on the sampling step are kept, and the final frame is kept so the
-                        // last picture is not lost.
-                        bool isKeyFrame = (i % sampleStep == 0) || (i == total - 1);
-                        if (isKeyFrame)
-                        {
-                            // If Resize returns null the full-size composite is converted instead.
-                            using (SKBitmap resized = composite.Resize(targetInfo, SKFilterQuality.Low))
-                            {
-                                SKBitmap final = resized ?? composite;
-                                Bitmap gdi = SkBitmapToGdiBitmap(final);
-                                // When conversion fails, the pending duration carries over to the
-                                // next kept frame.
-                                if (gdi != null)
-                                {
-                                    frames.Add(gdi);
-                                    durations.Add(pendingDuration);
-                                    totalBytes += (long)gdi.Width * gdi.Height * 4;
-                                    pendingDuration = 0;
-                                }
-                            }
-                        }
-
-                        // reset for the next frame
-                        if (fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestoreBackgroundColor)
-                        {
-                            using (SKCanvas canvas = new SKCanvas(composite))
-                            {
-                                canvas.Clear(SKColors.Transparent);
-                            }
-                        }
-                        else if (fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestorePrevious && restoreSnapshot != null)
-                        {
-                            using (SKCanvas canvas = new SKCanvas(composite))
-                            {
-                                canvas.Clear(SKColors.Transparent);
-                                canvas.DrawBitmap(restoreSnapshot, 0, 0);
-                            }
-                            restoreSnapshot.Dispose();
-                            restoreSnapshot = null;
                         }
                     }
-                }
-                finally
-                {
-                    // Releases the snapshot when an exception leaves the loop early.
-                    if (restoreSnapshot != null) restoreSnapshot.Dispose();
                 }
             }
 
