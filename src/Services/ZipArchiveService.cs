@@ -18,8 +18,8 @@ namespace Miruka.Services
 {
     /// <summary>
     /// Outcome of Scan: Empty means no supported image survived filtering, NotFound means the path
-    /// is empty, lacks a .zip or .cbz extension or does not exist, and Encrypted is chosen only
-    /// after reading failed and a local header has its encryption flag set.
+    /// is empty, lacks a .zip or .cbz extension or does not exist, and Encrypted is chosen when a
+    /// local header has its encryption flag set.
     /// </summary>
     public enum ZipScanStatus
     {
@@ -246,8 +246,15 @@ namespace Miruka.Services
                         return new List<string>();
                     }
 
-                    // Force a stream open up-front so encrypted / corrupt entries
-                    // fail fast during scan.
+                    // Reading an encrypted entry need not fail, so its header flag is checked
+                    // first.
+                    if (HasEncryptedZipHeader(archivePath))
+                    {
+                        status = ZipScanStatus.Encrypted;
+                        return new List<string>();
+                    }
+
+                    // Force a stream open up-front so corrupt entries fail fast during scan.
                     ZipArchiveEntry probe = zip.GetEntry(sortedSource[0].RawFullName);
                     // The probe runs on the first candidate before sorting; if reading it throws,
                     // the catch blocks below turn the failure into Encrypted or
