@@ -470,9 +470,9 @@ namespace Miruka.Services
 
         /// <summary>
         /// First tries elements whose qualified name is exactly localName. A prefixed element name
-        /// does not match, so in that case it falls back to a case-insensitive search by local
-        /// name. In both paths, empty and duplicate values are dropped and the rest are joined with
-        /// ", " into a single line.
+        /// does not match, so in that case it falls back to a search by local name. In both paths,
+        /// empty and duplicate values are dropped and the rest are joined with ", " into a single
+        /// line.
         /// </summary>
         private static void AddXmpNodeIfPresent(XmlDocument doc, string localName, string label, List<string> overlay, StringBuilder full, bool detailed)
         {
@@ -489,9 +489,7 @@ namespace Miruka.Services
             List<string> foundValues = new List<string>();
             for (int i = 0; i < nodes.Count; i++)
             {
-                string val = (nodes[i].InnerText ?? string.Empty).Trim();
-                if (!string.IsNullOrEmpty(val) && !foundValues.Contains(val))
-                    foundValues.Add(val);
+                CollectByLocalName(nodes[i], localName, foundValues);
             }
 
             if (foundValues.Count > 0)
@@ -499,18 +497,23 @@ namespace Miruka.Services
         }
 
         /// <summary>
-        /// Depth-first walk from node. At the first match on a branch it takes that element's
-        /// combined InnerText, trimmed, and does not descend further. Otherwise it recurses into
-        /// every child node.
+        /// Depth-first walk from node. At the first match on a branch, compared with case as XML
+        /// names are, it takes each rdf:li item of a Bag, Seq or Alt as one value, or else the
+        /// element's combined InnerText, trimmed, and does not descend further. Otherwise it
+        /// recurses into every child node.
         /// </summary>
         private static void CollectByLocalName(XmlNode node, string localName, List<string> results)
         {
             if (node == null) return;
-            if (string.Equals(node.LocalName, localName, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(node.LocalName, localName, StringComparison.Ordinal))
             {
-                string val = (node.InnerText ?? string.Empty).Trim();
-                if (!string.IsNullOrEmpty(val) && !results.Contains(val))
-                    results.Add(val);
+                XmlNodeList items = node.SelectNodes(".//*[local-name()='li']");
+                for (int i = 0; i < Math.Max(1, items.Count); i++)
+                {
+                    string val = ((items.Count > 0 ? items[i] : node).InnerText ?? string.Empty).Trim();
+                    if (!string.IsNullOrEmpty(val) && !results.Contains(val))
+                        results.Add(val);
+                }
                 return;
             }
             XmlNodeList children = node.ChildNodes;
