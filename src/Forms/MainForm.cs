@@ -1187,6 +1187,7 @@ namespace Miruka.Forms
                 _currentFrameIndex = 0;
                 _canvas.SetBitmap(null, resetZoom);
                 _canvas.SetEmptyMessage(GetLoadFailedMessage(filePath));
+                RefreshCurrentMetadataOverlay();
 
                 _footerBar.SetAnimationVisible(false);
                 _isAnimationPlaying = false;
@@ -1207,6 +1208,7 @@ namespace Miruka.Forms
                     _canvas.SetBitmap(null, resetZoom);
                     _canvas.SetEmptyMessage("読み込み中...");
                 }
+                RefreshCurrentMetadataOverlay();
 
                 _footerBar.SetAnimationVisible(false);
                 _isAnimationPlaying = false;
@@ -1302,6 +1304,7 @@ namespace Miruka.Forms
                             // raised.
                             _canvas.SetBitmap(null, false);
                             _canvas.SetEmptyMessage(GetLoadFailedMessage(_imageFiles[e.Index]));
+                            RefreshCurrentMetadataOverlay();
                             _footerBar.SetAnimationVisible(false);
                         }
                     }
@@ -2807,8 +2810,8 @@ namespace Miruka.Forms
         }
 
         /// <summary>
-        /// Uses the decoded document when there is one; this runs both before a page has decoded
-        /// and again from ApplyLoadedDocument once it has. With the overlay off or no valid page,
+        /// Uses the decoded document when there is one; this runs when a page is shown loading or
+        /// failed, and again from ApplyLoadedDocument once it has decoded. With the overlay off or no valid page,
         /// the lines are cleared.
         /// </summary>
         private void RefreshCurrentMetadataOverlay()
@@ -2887,8 +2890,9 @@ namespace Miruka.Forms
 
         /// <summary>
         /// The footer returns only outside fullscreen. With a page index that page is shown and the
-        /// bookmark saved with it; without one the current document stays, and an animated one
-        /// starts playing again because EnterThumbnailMode stopped it.
+        /// bookmark saved with it; without one the current page is shown again if the list was
+        /// reloaded in the grid, else the current document stays, and an animated one starts
+        /// playing again because EnterThumbnailMode stopped it.
         /// </summary>
         private void ExitThumbnailMode(int? jumpToPageIndex)
         {
@@ -2908,6 +2912,11 @@ namespace Miruka.Forms
                 {
                     _bookmarkStore.Save(_bookmarkData);
                 }
+            }
+            else if (_currentDocument == null && _imageFiles.Count > 0)
+            {
+                // The list was reloaded while the grid was open, so no page is on the canvas yet.
+                ShowPageAtIndex(_currentPageIndex, true);
             }
             else
             {
@@ -2993,7 +3002,9 @@ namespace Miruka.Forms
                         bitmap.UnlockBits(data);
                     }
 
-                    Clipboard.SetImage(bitmap);
+                    // The clipboard gets its own copy: under Mono it reads the image only when
+                    // it is asked for, after this bitmap has been disposed.
+                    Clipboard.SetImage((Bitmap)bitmap.Clone());
                 }
 
                 _canvas.ShowBoundaryMessage("画像をコピー");
