@@ -1093,6 +1093,7 @@ namespace Miruka.Forms
                 _currentPageIndex = 0;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);
+                RefreshCurrentMetadataOverlay();
                 if (isArchive)
                 {
                     _canvas.SetEmptyMessage(GetZipEmptyMessage(zipStatus, item.FolderPath));
@@ -2018,8 +2019,8 @@ namespace Miruka.Forms
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
                     BookmarkItem item = RegisterOrFindBookmark(dialog.FileName);
-                    RefreshBookmarkListBox();
                     SelectAndOpenBookmark(item);
+                    RefreshBookmarkListBox();
                 }
             }
         }
@@ -2047,8 +2048,8 @@ namespace Miruka.Forms
                     else
                     {
                         BookmarkItem item = RegisterOrFindBookmark(dialog.SelectedPath);
-                        RefreshBookmarkListBox();
                         SelectAndOpenBookmark(item);
+                        RefreshBookmarkListBox();
                     }
                 }
             }
@@ -2195,6 +2196,7 @@ namespace Miruka.Forms
                 _currentPageIndex = 0;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);
+                RefreshCurrentMetadataOverlay();
                 _canvas.SetEmptyMessage("指定されたフォルダまたは画像が見つかりません: " + (targetPath ?? string.Empty));
                 _footerBar.SetAnimationVisible(false);
                 _footerBar.SetPageState(0, 0);
@@ -2213,6 +2215,7 @@ namespace Miruka.Forms
                 _currentPageIndex = 0;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);
+                RefreshCurrentMetadataOverlay();
                 _canvas.SetEmptyMessage("対応する画像ファイルが見つかりませんでした");
                 _footerBar.SetAnimationVisible(false);
                 _footerBar.SetPageState(0, 0);
@@ -2657,6 +2660,7 @@ namespace Miruka.Forms
                 _currentPageIndex = 0;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);
+                RefreshCurrentMetadataOverlay();
                 if (isArchive)
                 {
                     _canvas.SetEmptyMessage(GetZipEmptyMessage(zipStatus, targetPath));
@@ -2811,7 +2815,8 @@ namespace Miruka.Forms
 
         /// <summary>
         /// Uses the decoded document when there is one; this runs when a page is shown loading or
-        /// failed, and again from ApplyLoadedDocument once it has decoded. With the overlay off or no valid page,
+        /// failed, when there is nothing to show, and again from ApplyLoadedDocument once it has
+        /// decoded. With the overlay off or no valid page,
         /// the lines are cleared.
         /// </summary>
         private void RefreshCurrentMetadataOverlay()
@@ -3144,6 +3149,7 @@ namespace Miruka.Forms
                 _bookmarkData.LastSelectedBookmarkId = string.Empty;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);
+                RefreshCurrentMetadataOverlay();
                 _canvas.SetEmptyMessage("フォルダをここにドラッグ＆ドロップしてください");
                 _footerBar.SetAnimationVisible(false);
                 _footerBar.SetPageState(0, 0);

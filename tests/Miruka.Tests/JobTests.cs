@@ -461,6 +461,10 @@ namespace Miruka.Tests
                     Assert.True(Gui.WaitFor(() => "画像を読み込めませんでした: b_broken.png".Equals(v.Canvas("_emptyMessage"))));
                     Assert.Contains("b_broken.png", lines());
                     Assert.DoesNotContain("a_good.png", lines());
+                    v.Drop(Files.NewDir("nothing"));
+                    Assert.Equal(string.Empty, lines());
+                    v.Call("OpenStandalonePath", dir);
+                    Assert.True(v.WaitForPage());
                     v.Get<ToolStripMenuItem>("_metadataDetailedMenuItem").PerformClick();
                     Assert.Equal(string.Empty, lines());
                 }
