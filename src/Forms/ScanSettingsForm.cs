@@ -138,49 +138,45 @@ namespace Miruka.Forms
             };
         }
 
-        private void AddRowLabel(string text, int y)
+        /// <summary>
+        /// Puts a label and its input control on one row, in the dark input colours, and moves y
+        /// to the next row.
+        /// </summary>
+        private T AddRow<T>(string text, ref int y, T control) where T : Control
         {
             TextBox label = CreateLabelTextBox(text, Color.Gainsboro);
             label.Location = new Point(14, y + 3);
             label.Size = new Size(LabelWidth, 20);
             Controls.Add(label);
+
+            control.Location = new Point(LabelWidth + 26, y);
+            control.Size = new Size(170, 24);
+            control.BackColor = Color.FromArgb(28, 28, 30);
+            control.ForeColor = Color.White;
+            Controls.Add(control);
+            y += RowHeight;
+            return control;
         }
 
         private NumericUpDown AddNumericRow(string text, ref int y, int minimum, int maximum, int increment, int value)
         {
-            AddRowLabel(text, y);
-            NumericUpDown numeric = new NumericUpDown
+            return AddRow(text, ref y, new NumericUpDown
             {
                 Minimum = minimum,
                 Maximum = maximum,
                 Increment = increment,
                 Value = value,
-                Location = new Point(LabelWidth + 26, y),
-                Size = new Size(170, 24),
-                BackColor = Color.FromArgb(28, 28, 30),
-                ForeColor = Color.White,
                 BorderStyle = BorderStyle.FixedSingle
-            };
-            Controls.Add(numeric);
-            y += RowHeight;
-            return numeric;
+            });
         }
 
         private ComboBox AddComboRow(string text, ref int y)
         {
-            AddRowLabel(text, y);
-            ComboBox comboBox = new ComboBox
+            return AddRow(text, ref y, new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
-                Location = new Point(LabelWidth + 26, y),
-                Size = new Size(170, 24),
-                BackColor = Color.FromArgb(28, 28, 30),
-                ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat
-            };
-            Controls.Add(comboBox);
-            y += RowHeight;
-            return comboBox;
+            });
         }
 
         private CheckBox AddCheckRow(string text, ref int y, bool isChecked)
