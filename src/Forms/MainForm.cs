@@ -2816,8 +2816,7 @@ namespace Miruka.Forms
         /// <summary>
         /// Uses the decoded document when there is one; this runs when a page is shown loading or
         /// failed, when there is nothing to show, and again from ApplyLoadedDocument once it has
-        /// decoded. With the overlay off or no valid page,
-        /// the lines are cleared.
+        /// decoded. With the overlay off or no valid page, the lines are cleared.
         /// </summary>
         private void RefreshCurrentMetadataOverlay()
         {

@@ -60,7 +60,6 @@ namespace Miruka.Forms
             BackColor = Color.FromArgb(37, 37, 38);
             ForeColor = Color.White;
             Font = new Font("Yu Gothic UI", 9f, FontStyle.Regular);
-            ClientSize = new Size(440, 500);
 
             int y = 14;
             _depthNumeric = AddNumericRow("サブフォルダ探索の上限階層数", ref y, AppSettings.MinSubfolderDepth, AppSettings.MaxAllowedSubfolderDepth, 1, AppSettings.ClampSubfolderDepth(maxSubfolderDepth));
