@@ -1635,6 +1635,9 @@ namespace Miruka.Forms
             _footerBar.Dock = DockStyle.Bottom;
             _footerBar.Visible = true;
             _statusBarPanel.Visible = true;
+            // The overlays were brought to the front; the body goes back in front of them, so it
+            // is docked last and fills only what the menu, footer and status bar leave.
+            _mainBodyPanel.BringToFront();
 
             ResumeLayout(true);
 

@@ -338,12 +338,18 @@ namespace Miruka.Tests
                     Assert.False(menu.Visible);
                     Cursor.Position = v.Form.PointToScreen(new Point(200, 2));
                     Assert.True(Gui.WaitFor(() => menu.Visible, 3000));
+                    Control footer = v.Get<Control>("_footerBar");
+                    Cursor.Position = v.Form.PointToScreen(new Point(200, v.Form.ClientSize.Height - 2));
+                    Assert.True(Gui.WaitFor(() => footer.Visible, 3000));
                     Cursor.Position = v.Form.PointToScreen(new Point(200, 300));
-                    Assert.True(Gui.WaitFor(() => !menu.Visible, 3000));
+                    Assert.True(Gui.WaitFor(() => !menu.Visible && !footer.Visible, 3000));
                     v.Key(Keys.Escape);
                     Assert.False(v.Get<bool>("_isFullscreen"));
                     Assert.True(menu.Visible);
                     Assert.Equal(FormBorderStyle.Sizable, v.Form.FormBorderStyle);
+                    Rectangle body = v.Get<Control>("_mainBodyPanel").Bounds;
+                    Assert.Equal(menu.Bottom, body.Top);
+                    Assert.Equal(footer.Top, body.Bottom);
                 }
             });
         }
