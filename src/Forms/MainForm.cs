@@ -1129,6 +1129,7 @@ namespace Miruka.Forms
                 _thumbnailGrid.SetZipMaxSubfolderDepth(_appSettings.MaxSubfolderDepth);
                 _thumbnailGrid.SetEntries(item.Name, BuildGridEntriesForCurrentBrowsing(), targetPageIndex);
                 UpdateWindowTitle();
+                UpdateStatusBar();
                 return;
             }
 
@@ -2250,6 +2251,7 @@ namespace Miruka.Forms
                 // The standalone grid gets a plain file list, with no folder or parent entries.
                 _thumbnailGrid.SetItems(displayFolderName, _imageFiles, targetPageIndex);
                 UpdateWindowTitle();
+                UpdateStatusBar();
                 return;
             }
 

@@ -71,6 +71,9 @@ namespace Miruka.Tests
                     Assert.StartsWith("img10.png (3/3)", v.Form.Text);
                     v.Drop(other);
                     Assert.Equal("x.png (1/1) - other - Miruka（みるか）", v.Form.Text);
+                    v.Call("EnterThumbnailMode");
+                    v.Drop(dir);
+                    Assert.StartsWith("サムネイル一覧 (3 枚)", v.Get<TextBox>("_statusTextBox").Text);
                 }
                 using (Viewer v = new Viewer("/no/such/place.png"))
                 {
@@ -583,7 +586,8 @@ namespace Miruka.Tests
             string dir = Files.NewDir("Title");
             Files.Image(dir, "s.png", 64, 48);
             BookmarkItem b = Bookmark(dir);
-            SaveBookmarks(b.Id, b);
+            BookmarkItem two = Bookmark(Files.Images(Files.NewDir("Two"), "t1.png", "t2.png"));
+            SaveBookmarks(b.Id, b, two);
             Gui.Run(() =>
             {
                 using (Viewer v = new Viewer())
@@ -596,6 +600,9 @@ namespace Miruka.Tests
                     Assert.Contains("補間: なし", status);
                     v.Key(Keys.Add);
                     Assert.Contains("表示倍率: 110%", v.Get<TextBox>("_statusTextBox").Text);
+                    v.Call("EnterThumbnailMode");
+                    v.Get<ListBox>("_bookmarkListBox").SelectedIndex = 1;
+                    Assert.StartsWith("サムネイル一覧 (2 枚)", v.Get<TextBox>("_statusTextBox").Text);
                 }
             });
         }
