@@ -119,9 +119,7 @@ namespace Miruka.Tests
 
         public bool Key(Keys keys)
         {
-            Message msg = new Message();
-            object[] args = { msg, keys };
-            return (bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
+            return (bool)Call("ProcessCmdKey", new Message(), keys);
         }
 
         public void Drop(params string[] paths)
@@ -200,6 +198,6 @@ namespace Miruka.Tests
             return path;
         }
 
-        public static string Data(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name); }
+        public static string Data(string name) { return Beside(Path.Combine("Data", name)); }
     }
 }
