@@ -159,6 +159,8 @@ namespace Miruka.Controls
             {
                 _isDragging = false;
                 Capture = false;
+                // The thumb is drawn larger while dragging.
+                Invalidate();
             }
         }
 

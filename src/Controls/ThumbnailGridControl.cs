@@ -426,9 +426,9 @@ namespace Miruka.Controls
         }
 
         /// <summary>
-        /// Each wheel notch moves the target by a third of a cell height, clamped to 90..260
-        /// pixels. Example: cell height 340 gives a step of 113. A negative delta (wheel toward the
-        /// user) scrolls down. Repeated notches add up on the target while the timer is still
+        /// Each wheel notch (a delta of 120) moves the target by a third of a cell height, clamped
+        /// to 90..260 pixels, and a part of a notch moves that part of a step. Example: cell height
+        /// 340 gives a step of 113. A negative delta (wheel toward the user) scrolls down. Repeated notches add up on the target while the timer is still
         /// easing. Nothing happens when the scrollbar is hidden or disabled, which means the
         /// content fits.
         /// </summary>
@@ -442,7 +442,7 @@ namespace Miruka.Controls
             int cellH = Math.Max(1, _cellHeight);
             int baseStep = Math.Max(90, Math.Min(260, cellH / 3));
             int maxScrollY = GetMaxScrollY();
-            _targetScrollY = Clamp(_targetScrollY + (delta < 0 ? baseStep : -baseStep), 0, maxScrollY);
+            _targetScrollY = Clamp(_targetScrollY - delta * baseStep / 120, 0, maxScrollY);
 
             if (!_smoothScrollTimer.Enabled)
             {

@@ -2161,7 +2161,8 @@ namespace Miruka.Forms
         /// Clears the view and resolves the target to a folder; a file path opens its parent folder
         /// with that file preselected. The folder is scanned with the global viewer settings and
         /// the preselected page or the grid is shown. A path that does not resolve to an existing
-        /// folder shows a not-found message and empties _standaloneFolderPath.
+        /// folder shows a not-found message and empties _standaloneFolderPath; it and a folder
+        /// without images leave the grid for their message.
         /// </summary>
         private void OpenStandalonePath(string targetPath)
         {
@@ -2197,6 +2198,10 @@ namespace Miruka.Forms
             {
                 _standaloneFolderPath = string.Empty;
                 _imageFiles = new List<string>();
+                if (_isThumbnailMode)
+                {
+                    ExitThumbnailMode(null);
+                }
                 _currentPageIndex = 0;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);
@@ -2215,6 +2220,10 @@ namespace Miruka.Forms
 
             if (_imageFiles.Count == 0)
             {
+                if (_isThumbnailMode)
+                {
+                    ExitThumbnailMode(null);
+                }
                 _pageCacheService.ClearAll();
                 _currentPageIndex = 0;
                 _canvas.SetBitmap(null, true);
@@ -2513,8 +2522,9 @@ namespace Miruka.Forms
         }
 
         /// <summary>
-        /// Builds the grid list in a fixed order: a parent entry, only below the bookmark root and
-        /// never in standalone mode, then child folders, child archives and the scanned images.
+        /// Builds the grid list in a fixed order: a parent entry, only below the bookmark root, then
+        /// child folders and child archives, all three never in standalone mode where nothing could
+        /// open them, and the scanned images.
         /// Only image entries carry a page index, equal to their position in _imageFiles; the
         /// others use -1.
         /// </summary>
@@ -2542,7 +2552,7 @@ namespace Miruka.Forms
                 }
             }
 
-            if (!string.IsNullOrEmpty(currentPath) && !ZipArchiveService.IsArchiveFile(currentPath) && Directory.Exists(currentPath))
+            if (!_isStandaloneMode && !string.IsNullOrEmpty(currentPath) && !ZipArchiveService.IsArchiveFile(currentPath) && Directory.Exists(currentPath))
             {
                 List<string> childFolders, childArchives;
                 ImageFolderScanner.GetChildFoldersAndArchives(currentPath, out childFolders, out childArchives);
@@ -3120,7 +3130,8 @@ namespace Miruka.Forms
         /// Removes the current bookmark and clears the view. If restoring is on and bookmarks
         /// remain, the one now at the same position, or else the last one, is selected and opened
         /// through the list box; removing index 4 of 5 leaves 4 and selects index 3. Otherwise the
-        /// drop prompt is shown, the last selection id is cleared and the data is saved.
+        /// grid is left, the drop prompt is shown, the last selection id is cleared and the data is
+        /// saved.
         /// </summary>
         private void RemoveSelectedBookmark()
         {
@@ -3150,6 +3161,10 @@ namespace Miruka.Forms
             }
             else
             {
+                if (_isThumbnailMode)
+                {
+                    ExitThumbnailMode(null);
+                }
                 _bookmarkData.LastSelectedBookmarkId = string.Empty;
                 _canvas.SetBitmap(null, true);
                 _canvas.SetPageInfo(0, 0);

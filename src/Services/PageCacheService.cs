@@ -1,11 +1,11 @@
 /*
  * Preloads page images on one background thread and hands the decoded documents to the UI thread.
  * Callers set the file list with Reset and then move the reading position with SetCurrentIndex.
- * Each call wakes the worker, which picks the nearest page that is not yet cached, failed or in
- * progress, decodes it outside the lock, and then stores it or marks it failed. All shared state
- * sits behind _sync, and every change to the cache is followed by eviction of the farthest pages
- * until both the entry count and the memory cap fit. A generation number, bumped by Reset and
- * ClearAll, lets the worker drop results that belong to an older file list.
+ * Each call wakes the worker, which picks the nearest page that is not yet cached, failed, in
+ * progress or over the memory cap, decodes it outside the lock, and then stores it or marks it
+ * failed. All shared state sits behind _sync, and every change to the cache is followed by eviction
+ * of the farthest pages until both the entry count and the memory cap fit. A generation number,
+ * bumped by Reset and ClearAll, lets the worker drop results that belong to an older file list.
  */
 using System;
 using System.Collections.Generic;
@@ -66,6 +66,11 @@ namespace Miruka.Services
         /// </summary>
         private readonly HashSet<int> _inProgress = new HashSet<int>();
         /// <summary>
+        /// Pages evicted as soon as they were stored because nearer pages fill the memory cap. The
+        /// selection skips them until the current index, the radius or the cap changes.
+        /// </summary>
+        private readonly HashSet<int> _overCapIndices = new HashSet<int>();
+        /// <summary>
         /// Each setter sets this after leaving the lock to wake an idle worker early; otherwise the
         /// worker polls every 200 ms.
         /// </summary>
@@ -125,6 +130,7 @@ namespace Miruka.Services
                 // Only the low end is clamped here; eviction distances are measured from this
                 // stored value.
                 _currentIndex = (currentIndex < 0) ? 0 : currentIndex;
+                _overCapIndices.Clear();
                 // Evicting at once frees pages that have left the window before the worker loads
                 // new ones.
                 EvictOutOfRangeLocked();
@@ -137,6 +143,7 @@ namespace Miruka.Services
             lock (_sync)
             {
                 _radius = AppSettings.ClampPagePreloadRadius(radius);
+                _overCapIndices.Clear();
                 EvictOutOfRangeLocked();
             }
             _workSignal.Set();
@@ -149,6 +156,7 @@ namespace Miruka.Services
             lock (_sync)
             {
                 _maxMemoryBytes = (long)clamped * 1024L * 1024L;
+                _overCapIndices.Clear();
                 // A lower limit takes effect immediately by evicting the farthest pages.
                 EvictOutOfRangeLocked();
             }
@@ -200,6 +208,7 @@ namespace Miruka.Services
             _cache.Clear();
             _failedIndices.Clear();
             _inProgress.Clear();
+            _overCapIndices.Clear();
         }
 
         /// <summary>
@@ -281,9 +290,11 @@ namespace Miruka.Services
                             {
                                 _cache[targetIndex] = doc;
                                 // Evicting right after insertion counts the new document's memory
-                                // against the cap at once.
+                                // against the cap at once. A page evicted by that is not picked
+                                // again, so it is not decoded over and over.
                                 EvictOutOfRangeLocked();
-                                raised = true;
+                                raised = _cache.ContainsKey(targetIndex);
+                                if (!raised) _overCapIndices.Add(targetIndex);
                             }
                             else
                             {
@@ -315,8 +326,9 @@ namespace Miruka.Services
         private int PickNextIndexLocked()
         {
             // Example with 12 files, current index 10 and radius 2: the order tried is 10, 11, 9,
-            // then 8, because 12 is past the end. Once all of them are cached, failed or in
-            // progress, the method returns -1 and the worker goes back to waiting.
+            // then 8, because 12 is past the end. Once all of them are cached, failed, in progress
+            // or left out for the memory cap, the method returns -1 and the worker goes back to
+            // waiting.
             int count = _files.Count;
             if (count == 0) return -1;
             // An index past the end maps to the last page; for example, current 20 with 12 files
@@ -334,12 +346,12 @@ namespace Miruka.Services
             for (int d = 1; d <= _radius; d++)
             {
                 int fwd = cur + d;
-                if (fwd < count && !_cache.ContainsKey(fwd) && !_failedIndices.Contains(fwd) && !_inProgress.Contains(fwd))
+                if (fwd < count && !_cache.ContainsKey(fwd) && !_failedIndices.Contains(fwd) && !_inProgress.Contains(fwd) && !_overCapIndices.Contains(fwd))
                 {
                     return fwd;
                 }
                 int bwd = cur - d;
-                if (bwd >= 0 && !_cache.ContainsKey(bwd) && !_failedIndices.Contains(bwd) && !_inProgress.Contains(bwd))
+                if (bwd >= 0 && !_cache.ContainsKey(bwd) && !_failedIndices.Contains(bwd) && !_inProgress.Contains(bwd) && !_overCapIndices.Contains(bwd))
                 {
                     return bwd;
                 }

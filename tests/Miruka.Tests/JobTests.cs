@@ -130,6 +130,15 @@ namespace Miruka.Tests
                     Assert.Equal(new[] { folder, zip, imageDir }, SavedBookmarks().Bookmarks.Select(b => b.FolderPath));
                     Assert.Equal(folder, v.Get<BookmarkItem>("_currentBookmark").FolderPath);
                     Assert.Equal("f1.png (1/1) - F - Miruka", v.Form.Text);
+                    AnswerDialog<Form>(d =>
+                    {
+                        d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = zip;
+                        d.AcceptButton.PerformClick();
+                        return DialogResult.OK;
+                    });
+                    v.Call("OnOpenZipMenuClick", null, EventArgs.Empty);
+                    Assert.Equal(3, SavedBookmarks().Bookmarks.Count);
+                    Assert.Equal("book.zip", v.Get<ListBox>("_bookmarkListBox").Text);
                 }
             });
         }
@@ -235,7 +244,10 @@ namespace Miruka.Tests
             string dir = Files.NewDir("V");
             for (int i = 1; i <= 101; i++) Files.Image(dir, "p" + i + ".png", 300, 200);
             File.WriteAllBytes(Path.Combine(dir, "p2.png"), new byte[] { 1, 2, 3 });
-            AppSettings settings = new AppSettings { MaxImageCount = 100 };
+            string big = Files.NewDir("Big");
+            Files.Image(big, "b1.png", 5000, 5000);
+            Files.Image(big, "b2.png", 5000, 5000);
+            AppSettings settings = new AppSettings { MaxImageCount = 100, PageCacheMemoryLimitMB = 128 };
             new AppSettingsStore(Files.Beside("settings.json"), null).Save(settings);
             Gui.Run(() =>
             {
@@ -260,6 +272,15 @@ namespace Miruka.Tests
                     Assert.Equal("最終ページ", v.Canvas("_boundaryMessage"));
                     // The page is fitted into the canvas, larger than its 300 x 200 pixels here.
                     Assert.True(v.Get<ImageCanvasControl>("_canvas").Width > 300);
+
+                    // Two 100 MB pages do not fit under a 128 MB cap: the neighbour is decoded and
+                    // dropped once, not again and again.
+                    v.Drop(big);
+                    Assert.True(v.WaitForPage());
+                    int ready = 0;
+                    cache.PageReady += delegate { ready++; };
+                    Gui.Pump(1500);
+                    Assert.Equal(0, ready);
                 }
             });
         }
@@ -509,7 +530,7 @@ namespace Miruka.Tests
                 using (Viewer v = new Viewer(Path.Combine(dir, "l1.png")))
                 {
                     Assert.Equal(101, v.Get<List<string>>("_imageFiles").Count);
-                    AnswerDialog(d =>
+                    AnswerDialog<ScanSettingsForm>(d =>
                     {
                         Priv.Get<NumericUpDown>(d, "_preloadNumeric").Value = 7;
                         Priv.Get<NumericUpDown>(d, "_imageCountNumeric").Value = 100;
@@ -524,7 +545,7 @@ namespace Miruka.Tests
                     Assert.Equal(100, v.Get<List<string>>("_imageFiles").Count);
                     Assert.Contains("補間: あり", v.Get<TextBox>("_statusTextBox").Text);
 
-                    AnswerDialog(d =>
+                    AnswerDialog<ScanSettingsForm>(d =>
                     {
                         Priv.Get<NumericUpDown>(d, "_preloadNumeric").Value = 2;
                         return DialogResult.Cancel;
@@ -537,12 +558,12 @@ namespace Miruka.Tests
         }
 
         /// <summary>Edits the dialog once it is open and closes it with the answer given.</summary>
-        private static void AnswerDialog(Func<ScanSettingsForm, DialogResult> answer)
+        private static void AnswerDialog<T>(Func<T, DialogResult> answer) where T : Form
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                ScanSettingsForm dialog = Application.OpenForms.OfType<ScanSettingsForm>().FirstOrDefault();
+                T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => !(f is MainForm));
                 if (dialog == null || !dialog.Visible) return;
                 timer.Stop();
                 dialog.DialogResult = answer(dialog);
