@@ -428,9 +428,9 @@ namespace Miruka.Controls
         /// <summary>
         /// Each wheel notch (a delta of 120) moves the target by a third of a cell height, clamped
         /// to 90..260 pixels, and a part of a notch moves that part of a step. Example: cell height
-        /// 340 gives a step of 113. A negative delta (wheel toward the user) scrolls down. Repeated notches add up on the target while the timer is still
-        /// easing. Nothing happens when the scrollbar is hidden or disabled, which means the
-        /// content fits.
+        /// 340 gives a step of 113. A negative delta (wheel toward the user) scrolls down. Repeated
+        /// notches add up on the target while the timer is still easing. Nothing happens when the
+        /// scrollbar is hidden or disabled, which means the content fits.
         /// </summary>
         public void HandleExternalWheelDelta(int delta)
         {

@@ -2523,8 +2523,8 @@ namespace Miruka.Forms
 
         /// <summary>
         /// Builds the grid list in a fixed order: a parent entry, only below the bookmark root, then
-        /// child folders and child archives, all three never in standalone mode where nothing could
-        /// open them, and the scanned images.
+        /// child folders, child archives and the scanned images. Standalone mode gets only the
+        /// images, as nothing there could open the other entries.
         /// Only image entries carry a page index, equal to their position in _imageFiles; the
         /// others use -1.
         /// </summary>
