@@ -2532,7 +2532,8 @@ namespace Miruka.Forms
         {
             List<GridItemEntry> entries = new List<GridItemEntry>();
 
-            string currentPath = _isStandaloneMode ? _standaloneFolderPath : _browsingPath;
+            // Standalone mode has no browsed path, so its grid gets only the images.
+            string currentPath = _browsingPath;
 
             if (!_isStandaloneMode && !string.IsNullOrEmpty(currentPath) && !IsBrowsingAtBookmarkRoot())
             {
@@ -2552,7 +2553,7 @@ namespace Miruka.Forms
                 }
             }
 
-            if (!_isStandaloneMode && !string.IsNullOrEmpty(currentPath) && !ZipArchiveService.IsArchiveFile(currentPath) && Directory.Exists(currentPath))
+            if (!string.IsNullOrEmpty(currentPath) && !ZipArchiveService.IsArchiveFile(currentPath) && Directory.Exists(currentPath))
             {
                 List<string> childFolders, childArchives;
                 ImageFolderScanner.GetChildFoldersAndArchives(currentPath, out childFolders, out childArchives);
