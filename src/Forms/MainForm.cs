@@ -2016,7 +2016,7 @@ namespace Miruka.Forms
                     }
                     else if (File.Exists(_currentBookmark.FolderPath))
                     {
-                        dialog.InitialDirectory = System.IO.Path.GetDirectoryName(_currentBookmark.FolderPath);
+                        dialog.InitialDirectory = Path.GetDirectoryName(_currentBookmark.FolderPath);
                     }
                 }
 
@@ -2540,7 +2540,7 @@ namespace Miruka.Forms
                 string parentPath = null;
                 try
                 {
-                    parentPath = System.IO.Path.GetDirectoryName(currentPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                    parentPath = Path.GetDirectoryName(currentPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 }
                 catch
                 {
@@ -2560,11 +2560,11 @@ namespace Miruka.Forms
 
                 for (int i = 0; i < childFolders.Count; i++)
                 {
-                    entries.Add(new GridItemEntry(GridItemKind.Folder, childFolders[i], System.IO.Path.GetFileName(childFolders[i]), -1));
+                    entries.Add(new GridItemEntry(GridItemKind.Folder, childFolders[i], Path.GetFileName(childFolders[i]), -1));
                 }
                 for (int i = 0; i < childArchives.Count; i++)
                 {
-                    entries.Add(new GridItemEntry(GridItemKind.Archive, childArchives[i], System.IO.Path.GetFileName(childArchives[i]), -1));
+                    entries.Add(new GridItemEntry(GridItemKind.Archive, childArchives[i], Path.GetFileName(childArchives[i]), -1));
                 }
             }
 
@@ -2596,7 +2596,7 @@ namespace Miruka.Forms
             string parentPath = null;
             try
             {
-                parentPath = System.IO.Path.GetDirectoryName(_browsingPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                parentPath = Path.GetDirectoryName(_browsingPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             }
             catch
             {
@@ -2881,12 +2881,12 @@ namespace Miruka.Forms
                 }
                 else
                 {
-                    displayFolderName = System.IO.Path.GetFileName((_browsingPath ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                    displayFolderName = Path.GetFileName((_browsingPath ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 }
             }
             else if (!string.IsNullOrEmpty(_standaloneFolderPath))
             {
-                displayFolderName = System.IO.Path.GetFileName(_standaloneFolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                displayFolderName = Path.GetFileName(_standaloneFolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             }
 
             _thumbnailGrid.Visible = true;
@@ -3078,7 +3078,7 @@ namespace Miruka.Forms
 
                 try
                 {
-                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + _currentBookmark.FolderPath + "\"");
+                    Process.Start("explorer.exe", "/select,\"" + _currentBookmark.FolderPath + "\"");
                 }
                 catch
                 {
@@ -3095,7 +3095,7 @@ namespace Miruka.Forms
 
             try
             {
-                System.Diagnostics.Process.Start("explorer.exe", "\"" + _currentBookmark.FolderPath + "\"");
+                Process.Start("explorer.exe", "\"" + _currentBookmark.FolderPath + "\"");
             }
             catch
             {

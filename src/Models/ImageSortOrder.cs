@@ -1,8 +1,6 @@
 /*
  * Sort orders by name, modification time or creation time, both directions.
  */
-using Miruka.Models;
-
 namespace Miruka.Models
 {
     public enum ImageSortOrder

@@ -112,7 +112,7 @@ namespace Miruka.Services
                     for (int i = 0; i < entries.Count; i++)
                     {
                         Models.GridItemEntry entry = entries[i];
-                        _folderPaths.Add(entry != null && entry.Kind == Models.GridItemKind.Folder ? entry.FullPath : string.Empty);
+                        _folderPaths.Add(entry != null && entry.Kind == GridItemKind.Folder ? entry.FullPath : string.Empty);
                     }
                 }
 

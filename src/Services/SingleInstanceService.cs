@@ -24,7 +24,7 @@ namespace Miruka.Services
         private const string StandalonePipeName  = "Miruka_Standalone_SingleInstance_Pipe";
 
         private readonly string _pipeName;
-        private readonly System.Threading.Mutex _mutex;
+        private readonly Mutex _mutex;
         private readonly bool _isPrimary;
         private Thread _serverThread;
         private volatile bool _disposed;
@@ -39,7 +39,7 @@ namespace Miruka.Services
             bool createdNew;
             // The mutex is created or opened but never taken; createdNew alone decides who is
             // primary. Holding the handle keeps the name alive for later launches.
-            _mutex = new System.Threading.Mutex(false, mutexName, out createdNew);
+            _mutex = new Mutex(false, mutexName, out createdNew);
             // Under Mono a named mutex is seen only inside its own process, so a primary already
             // listening on the pipe makes this launch secondary too.
             _isPrimary = createdNew && !PrimaryIsListening();

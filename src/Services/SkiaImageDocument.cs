@@ -9,7 +9,6 @@
  */
 using System;
 using System.IO;
-using System.Linq;
 using SkiaSharp;
 using System.Collections.Generic;
 

@@ -145,7 +145,7 @@ namespace Miruka.Services
         /// </summary>
         private int _visibleEnd;
         private bool _disposed;
-        private readonly System.Threading.Thread _workerThread;
+        private readonly Thread _workerThread;
 
         /// <summary>
         /// Raised on the worker thread after the lock is released, so handlers must marshal to the
@@ -158,7 +158,7 @@ namespace Miruka.Services
         /// </summary>
         public ThumbnailCacheService()
         {
-            _workerThread = new System.Threading.Thread(WorkerLoop);
+            _workerThread = new Thread(WorkerLoop);
             _workerThread.IsBackground = true;
             _workerThread.Name = "MirukaThumbnailWorker";
             _workerThread.Start();

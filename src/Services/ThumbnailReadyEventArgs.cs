@@ -3,8 +3,6 @@
  * handlers, shaped like PageReadyEventArgs.
  */
 using System;
-using Miruka.Models;
-using SkiaSharp;
 
 namespace Miruka.Services
 {
