@@ -113,9 +113,9 @@ namespace Miruka.Services
                     string ratio = FormatAspectRatio(doc.Width, doc.Height);
                     if (detailed)
                     {
-                        // For example, 4000 × 3000 gives 12 MP. The operands are cast to double
-                        // first so the product cannot overflow int.
-                        double megapixels = (double)doc.Width * (double)doc.Height / 1000000.0;
+                        // For example, 4000 × 3000 gives 12 MP. The width is cast to double first
+                        // so the product cannot overflow int.
+                        double megapixels = (double)doc.Width * doc.Height / 1000000.0;
                         AddLine(overlay, full, string.Format(CultureInfo.InvariantCulture, "解像度: {0} × {1} px ({2:0.##} MP / {3})",
                             doc.Width, doc.Height, megapixels, ratio), detailed);
                     }
@@ -137,7 +137,7 @@ namespace Miruka.Services
                             for (int i = 0; i < doc.FrameCount; i++)
                                 totalMs += doc.GetFrameDurationMs(i);
                             double totalSec = totalMs / 1000.0;
-                            double fps = totalSec > 0 ? (double)doc.FrameCount / totalSec : 0;
+                            double fps = totalSec > 0 ? doc.FrameCount / totalSec : 0;
                             AddLine(overlay, full, string.Format(CultureInfo.InvariantCulture, "アニメ: {0} コマ / {1:0.##} 秒 ({2:0.#} fps)",
                                 doc.FrameCount, totalSec, fps), detailed);
                         }
@@ -619,7 +619,7 @@ namespace Miruka.Services
                                 AddLine(overlay, full, key + ": " + val, detailed);
                             }
                         }
-                        else if (chunkType == "zTXt" && length > 0 && detailed != false)
+                        else if (chunkType == "zTXt" && length > 0 && detailed)
                         {
                             // Reached only in Detailed mode. In Normal mode a zTXt chunk falls
                             // through to the final branch and is skipped. The layout is keyword,

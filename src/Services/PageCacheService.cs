@@ -155,7 +155,7 @@ namespace Miruka.Services
             int clamped = AppSettings.ClampCacheMemoryMB(limitMB);
             lock (_sync)
             {
-                _maxMemoryBytes = (long)clamped * 1024L * 1024L;
+                _maxMemoryBytes = clamped * 1024L * 1024L;
                 _overCapIndices.Clear();
                 // A lower limit takes effect immediately by evicting the farthest pages.
                 EvictOutOfRangeLocked();

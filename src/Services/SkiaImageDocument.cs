@@ -78,7 +78,7 @@ namespace Miruka.Services
                 // Example: a 1000x1500 still image counts 6,000,000 bytes even before decoding,
                 // because at least one frame is always counted. An animated 500x500 image with 10
                 // cached frames counts 1,000,000 x (10 + 1 composite) = 11,000,000.
-                long frameBytes = (long)_imageInfo.Width * (long)_imageInfo.Height * 4;
+                long frameBytes = (long)_imageInfo.Width * _imageInfo.Height * 4;
                 int cacheable = Math.Max(1, _frameCache.Count);
                 if (_compositeBuffer != null) cacheable++;
                 return frameBytes * cacheable;
