@@ -70,7 +70,7 @@ namespace Miruka.Controls
         /// Edge length in pixels of the square thumbnail area. It is changed only through
         /// ApplyThumbnailSize, which clamps it.
         /// </summary>
-        private int _thumbnailSize = 296;
+        private int _thumbnailSize = AppSettings.DefaultThumbnailSize;
         private int _columns = 1;
         private int _cellWidth = 200;
         private int _cellHeight = 224;

@@ -841,8 +841,8 @@ namespace Miruka.Forms
             // The numeric box and the slider both cover 80 to 2000 pixels and start from the
             // clamped saved size; changes from either go through ApplyThumbnailSizeFromRightPane.
             _thumbSizeNumeric = new NumericUpDown();
-            _thumbSizeNumeric.Minimum = 80;
-            _thumbSizeNumeric.Maximum = 2000;
+            _thumbSizeNumeric.Minimum = AppSettings.MinThumbnailSize;
+            _thumbSizeNumeric.Maximum = AppSettings.MaxThumbnailSize;
             _thumbSizeNumeric.Increment = 10;
             _thumbSizeNumeric.Value = AppSettings.ClampThumbnailSize(_appSettings.ThumbnailSize);
             _thumbSizeNumeric.BackColor = Color.FromArgb(28, 28, 30);
@@ -873,8 +873,8 @@ namespace Miruka.Forms
             unitLabel.TabStop = false;
 
             _thumbSizeSlider = new SeekSliderControl();
-            _thumbSizeSlider.Minimum = 80;
-            _thumbSizeSlider.Maximum = 2000;
+            _thumbSizeSlider.Minimum = AppSettings.MinThumbnailSize;
+            _thumbSizeSlider.Maximum = AppSettings.MaxThumbnailSize;
             _thumbSizeSlider.Value = AppSettings.ClampThumbnailSize(_appSettings.ThumbnailSize);
             _thumbSizeSlider.BackColor = Color.FromArgb(37, 37, 38);
             _thumbSizeSlider.Location = new Point(0, 178);

@@ -72,14 +72,14 @@ namespace Miruka.Services
         }
 
         /// <summary>
-        /// Uses a depth of 2 and a limit of 15000, passed through the same clamps as explicit
+        /// Uses the default depth and image count limit, passed through the same clamps as explicit
         /// values, and discards the truncated flag.
         /// </summary>
         public static List<string> Scan(string folderPath, bool includeSubfolders, ImageSortOrder sortOrder)
         {
             bool truncated;
             return Scan(folderPath, includeSubfolders, sortOrder,
-                2, 15000, out truncated);
+                AppSettings.DefaultSubfolderDepth, AppSettings.DefaultImageCountLimit, out truncated);
         }
 
         /// <summary>

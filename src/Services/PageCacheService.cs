@@ -47,7 +47,7 @@ namespace Miruka.Services
         public event EventHandler<PageReadyEventArgs> PageReady;
 
         // Hard memory cap; replaced through SetMemoryLimitMB.
-        private long _maxMemoryBytes = 512L * 1024L * 1024L;
+        private long _maxMemoryBytes = AppSettings.DefaultCacheMemoryMB * 1024L * 1024L;
 
         private readonly object _sync = new object();
         /// <summary>
@@ -82,7 +82,7 @@ namespace Miruka.Services
         /// Pages preloaded on each side of the current one. Setters store it through
         /// AppSettings.ClampPagePreloadRadius.
         /// </summary>
-        private int _radius = 5;
+        private int _radius = AppSettings.DefaultPagePreloadRadius;
         private int _generation;
         private bool _disposed;
         private readonly Thread _workerThread;

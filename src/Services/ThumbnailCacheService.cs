@@ -119,7 +119,7 @@ namespace Miruka.Services
         /// <summary>
         /// Default 512 MB; replaced by SetMemoryLimitMB.
         /// </summary>
-        private long _maxMemoryBytes = 512L * 1024 * 1024;
+        private long _maxMemoryBytes = AppSettings.DefaultCacheMemoryMB * 1024L * 1024L;
         private long _totalMemoryBytes;
         /// <summary>
         /// Snapshotted by the worker before decoding and compared again before storing; it is also
@@ -135,8 +135,8 @@ namespace Miruka.Services
         /// <summary>
         /// Zero disables both decoding of animation frames and their playback.
         /// </summary>
-        private int _maxAnimConcurrent = 30;
-        private int _zipMaxSubfolderDepth = 2;
+        private int _maxAnimConcurrent = AppSettings.DefaultThumbnailAnimConcurrent;
+        private int _zipMaxSubfolderDepth = AppSettings.DefaultSubfolderDepth;
         /// <summary>可視範囲（表示されている先頭行 idx〜末尾行の範囲）。</summary>
         private int _visibleStart;
         /// <summary>
@@ -399,7 +399,7 @@ namespace Miruka.Services
                 string path = null;
                 int decodeBucket = 256;
                 bool allowAnim = true;
-                int zipMaxDepth = 2;
+                int zipMaxDepth = AppSettings.DefaultSubfolderDepth;
                 int generation;
 
                 // Phase one: under the lock, snapshot the generation and settings and claim an

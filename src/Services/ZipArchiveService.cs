@@ -365,9 +365,9 @@ namespace Miruka.Services
         {
             bool truncated;
             ZipScanStatus status;
-            // Asks for up to 1000000 images, subject to the clamp, sorts them all and keeps only
-            // the first; any status other than Success gives null.
-            List<string> paths = Scan(archivePath, sortOrder, maxSubfolderDepth, 1000000, out truncated, out status);
+            // Asks for the largest allowed image count, sorts them all and keeps only the first;
+            // any status other than Success gives null.
+            List<string> paths = Scan(archivePath, sortOrder, maxSubfolderDepth, AppSettings.MaxAllowedImageCountLimit, out truncated, out status);
             return status == ZipScanStatus.Success && paths.Count > 0 ? paths[0] : null;
         }
 
