@@ -1299,14 +1299,13 @@ namespace Miruka.Controls
                 g.FillRectangle(bookBrush, bookX, bookY, bookW, bookH);
                 g.FillRectangle(spineBrush, bookX, bookY, spineW, bookH);
 
-                // lineX serves as each spine stripe's width and lineW as its thickness. The three
-                // stripes sit at 22%, 50% and 78% of the book height.
-                int lineX = Math.Max(4, spineW - 4);
-                int lineW = Math.Max(2, bookH / 28);
-                int lineDrawX = bookX + (spineW - lineX) / 2;
-                g.FillRectangle(lineBrush, lineDrawX, bookY + (int)(bookH * 0.22f), lineX, lineW);
-                g.FillRectangle(lineBrush, lineDrawX, bookY + (int)(bookH * 0.50f), lineX, lineW);
-                g.FillRectangle(lineBrush, lineDrawX, bookY + (int)(bookH * 0.78f), lineX, lineW);
+                // The three spine stripes sit at 22%, 50% and 78% of the book height.
+                int lineWidth = Math.Max(4, spineW - 4);
+                int lineThickness = Math.Max(2, bookH / 28);
+                int lineDrawX = bookX + (spineW - lineWidth) / 2;
+                g.FillRectangle(lineBrush, lineDrawX, bookY + (int)(bookH * 0.22f), lineWidth, lineThickness);
+                g.FillRectangle(lineBrush, lineDrawX, bookY + (int)(bookH * 0.50f), lineWidth, lineThickness);
+                g.FillRectangle(lineBrush, lineDrawX, bookY + (int)(bookH * 0.78f), lineWidth, lineThickness);
                 g.DrawLine(innerLinePen, bookX + spineW, bookY + 1, bookX + spineW, bookY + bookH - 1);
 
                 int innerPadding = Math.Max(3, (int)(areaSize * 0.03f));

@@ -329,21 +329,21 @@ namespace Miruka.Services
                         // Collects the available aperture, shutter, ISO and focal-length values
                         // into one line joined by " / ". Values that are missing are simply left
                         // out, and no line is written if none are present.
-                        List<string> params1 = new List<string>();
+                        List<string> shootingParams = new List<string>();
                         string fnum = GetRationalText(map, 0x829D, "F{0:0.#}");
-                        if (!string.IsNullOrEmpty(fnum)) params1.Add(fnum);
+                        if (!string.IsNullOrEmpty(fnum)) shootingParams.Add(fnum);
 
                         string shutter = GetExposureTimeText(map, 0x829A);
-                        if (!string.IsNullOrEmpty(shutter)) params1.Add(shutter);
+                        if (!string.IsNullOrEmpty(shutter)) shootingParams.Add(shutter);
 
                         string iso = GetShortText(map, 0x8827, "ISO {0}");
-                        if (!string.IsNullOrEmpty(iso)) params1.Add(iso);
+                        if (!string.IsNullOrEmpty(iso)) shootingParams.Add(iso);
 
                         string focal = GetRationalText(map, 0x920A, "{0:0.#}mm");
-                        if (!string.IsNullOrEmpty(focal)) params1.Add(focal);
+                        if (!string.IsNullOrEmpty(focal)) shootingParams.Add(focal);
 
-                        if (params1.Count > 0)
-                            AddLine(overlay, full, "撮影条件: " + string.Join(" / ", params1.ToArray()), detailed);
+                        if (shootingParams.Count > 0)
+                            AddLine(overlay, full, "撮影条件: " + string.Join(" / ", shootingParams.ToArray()), detailed);
 
                         if (detailed)
                         {

@@ -283,36 +283,36 @@ namespace Miruka.Services
                             // comparison on equal times, so entries with identical stamps still
                             // get a fixed order.
                             case ImageSortOrder.ModifiedDesc:
-                                int ncdNested = b.LastWriteUtc.CompareTo(a.LastWriteUtc);
-                                if (ncdNested == 0)
+                                int modifiedDescCmp = b.LastWriteUtc.CompareTo(a.LastWriteUtc);
+                                if (modifiedDescCmp == 0)
                                 {
-                                    ncdNested = NaturalStringComparer.Instance.Compare(an, bn);
+                                    modifiedDescCmp = NaturalStringComparer.Instance.Compare(an, bn);
                                 }
-                                return ncdNested;
+                                return modifiedDescCmp;
                             case ImageSortOrder.ModifiedAsc:
-                                int ncaNested = a.LastWriteUtc.CompareTo(b.LastWriteUtc);
-                                if (ncaNested == 0)
+                                int modifiedAscCmp = a.LastWriteUtc.CompareTo(b.LastWriteUtc);
+                                if (modifiedAscCmp == 0)
                                 {
-                                    ncaNested = NaturalStringComparer.Instance.Compare(an, bn);
+                                    modifiedAscCmp = NaturalStringComparer.Instance.Compare(an, bn);
                                 }
-                                return ncaNested;
+                                return modifiedAscCmp;
                             // The Created orders use the same last-write time as the Modified
                             // orders, so CreatedDesc sorts like ModifiedDesc and CreatedAsc like
                             // ModifiedAsc.
                             case ImageSortOrder.CreatedDesc:
-                                int nccNested = b.LastWriteUtc.CompareTo(a.LastWriteUtc);
-                                if (nccNested == 0)
+                                int createdDescCmp = b.LastWriteUtc.CompareTo(a.LastWriteUtc);
+                                if (createdDescCmp == 0)
                                 {
-                                    nccNested = NaturalStringComparer.Instance.Compare(an, bn);
+                                    createdDescCmp = NaturalStringComparer.Instance.Compare(an, bn);
                                 }
-                                return nccNested;
+                                return createdDescCmp;
                             case ImageSortOrder.CreatedAsc:
-                                int naccNested = a.LastWriteUtc.CompareTo(b.LastWriteUtc);
-                                if (naccNested == 0)
+                                int createdAscCmp = a.LastWriteUtc.CompareTo(b.LastWriteUtc);
+                                if (createdAscCmp == 0)
                                 {
-                                    naccNested = NaturalStringComparer.Instance.Compare(an, bn);
+                                    createdAscCmp = NaturalStringComparer.Instance.Compare(an, bn);
                                 }
-                                return naccNested;
+                                return createdAscCmp;
                             // Any other value falls back to ascending name order.
                             default:
                                 return NaturalStringComparer.Instance.Compare(an, bn);
@@ -381,17 +381,17 @@ namespace Miruka.Services
                     // Reads at most the first 1 MiB of the file and tests every byte offset for a
                     // local header signature.
                     long scanBytes = Math.Min(fs.Length, 1024L * 1024L);
-                    byte[] tail = br.ReadBytes((int)scanBytes);
+                    byte[] head = br.ReadBytes((int)scanBytes);
                     // The bound i + 8 keeps the two flag bytes at offsets 6 and 7 inside the
                     // buffer.
-                    for (int i = 0; i + 8 <= tail.Length; i++)
+                    for (int i = 0; i + 8 <= head.Length; i++)
                     {
                         // Local file header signature 0x04034b50
-                        if (tail[i] == 0x50 && tail[i + 1] == 0x4B && tail[i + 2] == 0x03 && tail[i + 3] == 0x04)
+                        if (head[i] == 0x50 && head[i + 1] == 0x4B && head[i + 2] == 0x03 && head[i + 3] == 0x04)
                         {
                             // Flags are little-endian: byte 6 is the low half and byte 7 the high
                             // half.
-                            ushort flags = (ushort)(tail[i + 6] | (tail[i + 7] << 8));
+                            ushort flags = (ushort)(head[i + 6] | (head[i + 7] << 8));
                             if ((flags & 0x1) != 0) // encrypted bit
                             {
                                 return true;
